@@ -844,15 +844,14 @@ namespace WeldaVo
 
 			CurrentCulture = System.Globalization.CultureInfo.CurrentCulture.Name;
 
-			// Relative paths are resolved here with the culture name as read above, before the
-			// en-us fallback below.
-			this.setNavigation();
-
 			// A culture without its own folder, such as fr-CA, falls back to en-us.
 			if(!System.IO.Directory.Exists(MyDirectoryName + "\\" + CurrentCulture))
 			{
 				CurrentCulture = "en-us";
 			}
+
+			// Relative paths are resolved here, in the culture folder that the pages come from.
+			this.setNavigation();
 
 
 			// The key is fetched before navigating so DocumentCompleted can fill the licenseKey
@@ -905,9 +904,9 @@ namespace WeldaVo
 		}
 		private string GetLicenseKeyParam(string url)
 		{
-			// \w+ stops at the first character that is not a letter, digit or underscore, so
-			// "licensekey=AB12-CD34" yields "AB12". A missing parameter yields "".
-			Match m = Regex.Match(url, "licensekey=\\w+");
+			// The key runs over letters, digits, underscores and dashes, so "licensekey=AB12-CD34"
+			// yields "AB12-CD34". A missing parameter yields "".
+			Match m = Regex.Match(url, "licensekey=[\\w-]+");
 			if(m.Success)
 			{
 				return m.Value.Replace("licensekey=","");
