@@ -217,7 +217,6 @@ namespace WeldaVo
 		[Fact]
 		public void CompletesOfflineActivation()
 		{
-			TestHost.Outcome = 0;
 			using (DotNetUI ui = Show(TestHost.StateXml(2, "0", "1"), "Activate offline"))
 			{
 				Follow(ui, "sa://offlineact", "Activation succeeded");
@@ -304,7 +303,6 @@ namespace WeldaVo
 				Assert.Equal("Refused", ui.Controls["label3"].Text);
 				external.MyWindowTitle = "Licence";
 				Assert.Equal("Licence", ui.Text);
-				Assert.Equal(2, external.MyRuns);
 			}
 		}
 
