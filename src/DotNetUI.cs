@@ -551,8 +551,7 @@ namespace WeldaVo
 			if (this.InvokeRequired)
 			{
 				DotNetUI.SetFormEnabledDelegate d = new DotNetUI.SetFormEnabledDelegate(SetFormEnabled);
-				object[] objArray1 = new object[] { formEnabled };
-				this.Invoke(d, objArray1);
+				this.Invoke(d, new object[] { formEnabled });
 			}
 			else
 			{
@@ -821,8 +820,7 @@ namespace WeldaVo
 			if (this.label3.InvokeRequired)
 			{
 				DotNetUI.SetActivationResultDelegate d = new DotNetUI.SetActivationResultDelegate(SetActivationResult);
-				object[] objArray1 = new object[] { result, color };
-				this.Invoke(d, objArray1);
+				this.Invoke(d, new object[] { result, color });
 			}
 			else
 			{
