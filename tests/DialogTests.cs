@@ -117,17 +117,17 @@ namespace WeldaVo
 		[Fact]
 		public void HostShowsTheDialogOnTheFirstPageThatTheStateAsksFor()
 		{
-			Assert.Equal(1, ShowUI(TestHost.StateXml(2, "0", "0"), "Activate", ui => Browser(ui).Navigate("sa://continue_trial")));
+			Assert.Equal((int)DialogResult.OK, ShowUI(TestHost.StateXml(2, "0", "0"), "Activate", ui => Browser(ui).Navigate("sa://continue_trial")));
 
 			string key = null;
-			Assert.Equal(2, ShowUI(TestHost.StateXml(2, "1", "1"), "Deactivate", ui =>
+			Assert.Equal((int)DialogResult.Cancel, ShowUI(TestHost.StateXml(2, "1", "1"), "Deactivate", ui =>
 			{
 				key = Browser(ui).Document.GetElementById("licenseKey").InnerText;
 				Browser(ui).Navigate("sa://close");
 			}));
 			Assert.Equal(TestHost.OriginalKey, key);
 
-			Assert.Equal(2, ShowUI(TestHost.StateXml(2, "0", "1"), "Activate offline", ui => ui.Close()));
+			Assert.Equal((int)DialogResult.Cancel, ShowUI(TestHost.StateXml(2, "0", "1"), "Activate offline", ui => ui.Close()));
 		}
 
 		[Fact]
